@@ -1,0 +1,51 @@
+using System.Runtime.CompilerServices;
+
+/// <summary>
+/// Outcome of one hardware check. The fields are public and writable, so StatusText always reflects
+/// the current value of Status.
+/// </summary>
+internal class TestResult
+{
+    public string Name;
+
+    public string Message;
+
+    public TestStatus Status;
+
+    public string Category;
+
+    public string Id;
+
+    public TestResult(string name, string message, TestStatus status, string category, string id)
+    {
+        Name = name;
+        Message = message;
+        Status = status;
+        Category = category;
+        Id = id;
+    }
+
+    public string StatusText
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get
+        {
+            switch (Status)
+            {
+                case TestStatus.Pass:
+                    return Module.ai<string>(-329592465);
+                case TestStatus.Warn:
+                    return Module.af<string>(50381871);
+                case TestStatus.Fail:
+                    return Module.af<string>(-1361492660);
+                case TestStatus.Info:
+                    return Module.ah<string>(-673803675);
+                case TestStatus.NotTested:
+                    return Module.ag<string>(-611054345);
+            }
+            // A status outside the listed cases gets the same text as Info, so StatusText never
+            // throws.
+            return Module.ah<string>(-673803675);
+        }
+    }
+}
