@@ -19,10 +19,17 @@ internal class RichEditTextBox : RichTextBox
 
             // If loading fails, the base class name is kept and the control is still created. The
             // module is not freed here, since the window class must stay available while the
-            // handle exists.
-            if (LoadLibrary(Module.af<string>(-1210472566)) != IntPtr.Zero)
+            // handle exists. A P/Invoke that cannot be made, as where kernel32 is missing, counts as
+            // a failed load.
+            try
             {
-                SetClassName(createParams, Module.ai<string>(-18932530));
+                if (LoadLibrary(Module.af<string>(-1210472566)) != IntPtr.Zero)
+                {
+                    SetClassName(createParams, Module.ai<string>(-18932530));
+                }
+            }
+            catch
+            {
             }
             return createParams;
         }
