@@ -6,31 +6,26 @@ internal static class Module
 {
     internal static T af<T>(int key)
     {
-        return Placeholder<T>("af", key);
+        return (T)(object)("af " + key.ToString(CultureInfo.InvariantCulture));
     }
 
     internal static T ag<T>(int key)
     {
-        return Placeholder<T>("ag", key);
+        return (T)(object)("ag " + key.ToString(CultureInfo.InvariantCulture));
     }
 
     internal static T ah<T>(int key)
     {
-        return Placeholder<T>("ah", key);
+        return (T)(object)("ah " + key.ToString(CultureInfo.InvariantCulture));
     }
 
     internal static T ai<T>(int key)
     {
-        return Placeholder<T>("ai", key);
+        return (T)(object)("ai " + key.ToString(CultureInfo.InvariantCulture));
     }
 
     internal static T aj<T>(int key)
     {
-        return Placeholder<T>("aj", key);
-    }
-
-    private static T Placeholder<T>(string name, int key)
-    {
-        return (T)(object)(name + " " + key.ToString(CultureInfo.InvariantCulture));
+        return (T)(object)("aj " + key.ToString(CultureInfo.InvariantCulture));
     }
 }
