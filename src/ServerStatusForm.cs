@@ -14,8 +14,8 @@ using Timer = System.Windows.Forms.Timer;
 
 /// <summary>
 /// Dialog that runs the network check. A one-shot listener waits up to 180 seconds for another
-/// device to connect, and the result goes into checker.SecondProbe as pass, fail or not tested. All result
-/// writes happen on the UI thread. The accept thread only reads finished and posts back with
+/// device to connect, and the result goes into checker.SecondProbe as pass, fail or not tested. All
+/// result writes happen on the UI thread. The accept thread only reads finished and posts back with
 /// BeginInvoke.
 /// </summary>
 internal class ServerStatusForm : Form
