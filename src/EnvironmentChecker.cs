@@ -681,7 +681,7 @@ internal class EnvironmentChecker
                 "Let's Encrypt 等憑證對系統時間敏感，請校時（控制台 → 時間 / w32tm /resync）");
         else
             Add(GroupEnvironment, "系統時間", TestStatus.Pass,
-                string.Format("與網路時間相差小於 {0:0} 分鐘", Math.Max(1d, minutes)), "");
+                string.Format("與網路時間相差小於 {0:0} 分鐘", Math.Floor(minutes) + 1), "");
     }
 
     private void CheckRegistryItem()

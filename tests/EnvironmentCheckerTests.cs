@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
@@ -30,6 +32,17 @@ public class EnvironmentCheckerTests
         string suggestion;
         Assert.Equal((TestStatus)expected, EnvironmentChecker.EvaluateWindowsBuild(build, is64Bit, out suggestion));
         Assert.Equal(expectedSuggestion, suggestion);
+    }
+
+    [Fact]
+    public void SystemTime_StatesABoundAboveTheOffset()
+    {
+        EnvironmentChecker checker = new EnvironmentChecker();
+        typeof(EnvironmentChecker).GetField("referenceTimeUtc", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(checker, DateTime.UtcNow.AddMinutes(-2.4));
+        typeof(EnvironmentChecker).GetMethod("CheckSystemTime", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(checker, null);
+
+        Assert.Equal("與網路時間相差小於 3 分鐘", checker.Results.Single().Category);
     }
 
     [Theory]
