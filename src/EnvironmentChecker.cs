@@ -499,8 +499,8 @@ internal class EnvironmentChecker
 
     private static ManagementObjectCollection QueryWmi(string scope, string query)
     {
-        var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(query));
-        return searcher.Get();
+        using (var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(query)))
+            return searcher.Get();
     }
 
     private void CheckNetworkProfile()
@@ -509,8 +509,9 @@ internal class EnvironmentChecker
         {
             var publicProfiles = new List<string>();
             var otherProfiles = new List<string>();
-            foreach (ManagementObject mo in QueryWmi(@"root\StandardCimv2",
+            using (ManagementObjectCollection connections = QueryWmi(@"root\StandardCimv2",
                 "SELECT Name, InterfaceAlias, NetworkCategory FROM MSFT_NetConnectionProfile"))
+            foreach (ManagementObject mo in connections)
             {
                 uint category = Convert.ToUInt32(mo["NetworkCategory"]);
                 string text = string.Format("{0}（{1}）", mo["InterfaceAlias"], mo["Name"]);
@@ -542,7 +543,8 @@ internal class EnvironmentChecker
         try
         {
             var profiles = new List<string>();
-            foreach (ManagementObject mo in QueryWmi(@"root\StandardCimv2", "SELECT Name, Enabled FROM MSFT_NetFirewallProfile"))
+            using (ManagementObjectCollection firewallProfiles = QueryWmi(@"root\StandardCimv2", "SELECT Name, Enabled FROM MSFT_NetFirewallProfile"))
+            foreach (ManagementObject mo in firewallProfiles)
                 profiles.Add(string.Format("{0}：{1}", mo["Name"], Convert.ToInt32(mo["Enabled"]) == 0 ? "關閉" : "開啟"));
 
             string products = string.Join("、", GetSecurityProducts("FirewallProduct").ToArray());
@@ -561,7 +563,8 @@ internal class EnvironmentChecker
         var names = new List<string>();
         try
         {
-            foreach (ManagementObject mo in QueryWmi(@"root\SecurityCenter2", "SELECT displayName FROM " + productClass))
+            using (ManagementObjectCollection products = QueryWmi(@"root\SecurityCenter2", "SELECT displayName FROM " + productClass))
+            foreach (ManagementObject mo in products)
             {
                 if (mo["displayName"] != null)
                     names.Add(mo["displayName"].ToString());
