@@ -240,6 +240,15 @@ internal class MainForm : Form {
 
   private void OnChecksCompleted(Task task) {
     InvokeAsync(this, new Action(FinishChecks));
+    // A run that threw shows its error in the status label in place of the partial result's status.
+    if (task.IsFaulted) {
+      BeginInvoke(new Action<string>(ShowChecksError), GetExceptionMessage(task.Exception.GetBaseException()));
+    }
+  }
+
+  private void ShowChecksError(string message) {
+    SetText(_statusLabel, message);
+    SetForeColor(_statusLabel, StatusTheme.FailColor);
   }
 
   private void RunChecks() {

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -26,6 +28,23 @@ public class MainFormTests
             Assert.Equal(checker.GetOverallStatus(), Ui.Field<Label>(form, "_statusLabel").Text);
             string shown = Ui.Field<RichEditTextBox>(form, "_output").Text;
             Assert.All(checker.GetAllResults(), r => Assert.Contains(r.Message, shown));
+            form.Close();
+        });
+    }
+
+    [Fact]
+    public void ChecksThatThrow_ShowTheErrorInTheStatusLabel()
+    {
+        Ui.Run(() =>
+        {
+            MainForm form = Ui.ShowMainForm();
+            Label status = Ui.Field<Label>(form, "_statusLabel");
+            typeof(MainForm).GetMethod("OnChecksCompleted", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(form, new object[] { Task.FromException(new InvalidOperationException("checks broke")) });
+
+            Ui.PumpUntil(() => status.Text == "checks broke", 5000);
+            Assert.Equal(StatusTheme.FailColor, status.ForeColor);
+            Assert.True(Ui.Field<Button>(form, "_rerunButton").Enabled);
             form.Close();
         });
     }
