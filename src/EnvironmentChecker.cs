@@ -802,11 +802,11 @@ internal class EnvironmentChecker
         }
     }
 
-    private void SetCertificateResult(TestStatus status, string message, string suggestion)
+    private void SetCertificateResult(TestStatus status, string detail, string suggestion)
     {
         FirstProbe.Status = status;
-        FirstProbe.Category = message;
-        FirstProbe.Id = suggestion;
+        FirstProbe.Detail = detail;
+        FirstProbe.Suggestion = suggestion;
     }
 
     // ============================================================
@@ -847,19 +847,19 @@ internal class EnvironmentChecker
         string group = null;
         foreach (TestResult r in GetAllResults())
         {
-            // A header is written each time r.Name differs from the previous row, so rows sharing
+            // A header is written each time r.Group differs from the previous row, so rows sharing
             // a value must be adjacent to get a single header.
-            if (r.Name != group)
+            if (r.Group != group)
             {
-                group = r.Name;
+                group = r.Group;
                 sb.AppendLine("");
                 sb.AppendLine(group);
                 sb.AppendLine("------------------------------------------------------------");
             }
-            sb.AppendLine(string.Format("[{0}] {1}：{2}", r.StatusText, r.Message, r.Category.Replace("\r", "")));
+            sb.AppendLine(string.Format("[{0}] {1}：{2}", r.StatusText, r.Name, r.Detail.Replace("\r", "")));
             // Suggestions are printed only for non-Pass rows.
-            if (!string.IsNullOrEmpty(r.Id) && r.Status != TestStatus.Pass)
-                sb.AppendLine("    建議：" + r.Id.Replace("\r", ""));
+            if (!string.IsNullOrEmpty(r.Suggestion) && r.Status != TestStatus.Pass)
+                sb.AppendLine("    建議：" + r.Suggestion.Replace("\r", ""));
         }
 
         sb.AppendLine("============================================================");

@@ -148,10 +148,10 @@ internal class ServerStatusForm : Form
             try { StopListener(listener); } catch { }
             // Overwrites only when no pass or fail was recorded, so the automatic close after
             // Finish keeps that result. Closing early records not tested and keeps the existing
-            // details.
+            // suggestion.
             if (checker.SecondProbe.Status == TestStatus.NotTested)
             {
-                SetResult(TestStatus.NotTested, Module.af<string>(1969338714), checker.SecondProbe.Id);
+                SetResult(TestStatus.NotTested, Module.af<string>(1969338714), checker.SecondProbe.Suggestion);
             }
         });
     }
@@ -299,13 +299,13 @@ Module.aj<string>(1508929888), message));
     }
 
     /// <summary>
-    /// Writes all three fields of checker.SecondProbe together. Details are empty on pass.
+    /// Writes all three fields of checker.SecondProbe together. The suggestion is empty on pass.
     /// </summary>
-    private void SetResult(TestStatus status, string summary, string details)
+    private void SetResult(TestStatus status, string detail, string suggestion)
     {
         checker.SecondProbe.Status = status;
-        checker.SecondProbe.Category = summary;
-        checker.SecondProbe.Id = details;
+        checker.SecondProbe.Detail = detail;
+        checker.SecondProbe.Suggestion = suggestion;
     }
 
     internal static void SetText(Control control, string text)

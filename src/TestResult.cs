@@ -6,23 +6,23 @@ using System.Runtime.CompilerServices;
 /// </summary>
 internal class TestResult
 {
-    public string Name;
+    public string Group;
 
-    public string Message;
+    public string Name;
 
     public TestStatus Status;
 
-    public string Category;
+    public string Detail;
 
-    public string Id;
+    public string Suggestion;
 
-    public TestResult(string name, string message, TestStatus status, string category, string id)
+    public TestResult(string group, string name, TestStatus status, string detail, string suggestion)
     {
+        Group = group;
         Name = name;
-        Message = message;
         Status = status;
-        Category = category;
-        Id = id;
+        Detail = detail;
+        Suggestion = suggestion;
     }
 
     public string StatusText

@@ -13,9 +13,9 @@ public class EnvironmentCheckerTests
         EnvironmentChecker checker = new EnvironmentChecker();
         checker.InstallTestCertificate();
 
-        Assert.True(checker.FirstProbe.Status == TestStatus.Pass, checker.FirstProbe.Category);
-        Assert.Equal("可匯入受信任根憑證；測試憑證已自動移除", checker.FirstProbe.Category);
-        Assert.Contains(checker.FirstProbe.Message + "：" + checker.FirstProbe.Category, checker.BuildReportText());
+        Assert.True(checker.FirstProbe.Status == TestStatus.Pass, checker.FirstProbe.Detail);
+        Assert.Equal("可匯入受信任根憑證；測試憑證已自動移除", checker.FirstProbe.Detail);
+        Assert.Contains(checker.FirstProbe.Name + "：" + checker.FirstProbe.Detail, checker.BuildReportText());
         X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
         Assert.Empty(store.Certificates.Find(X509FindType.FindBySubjectName, EnvironmentChecker.TestCertificateName, false));
@@ -42,7 +42,7 @@ public class EnvironmentCheckerTests
             .SetValue(checker, DateTime.UtcNow.AddMinutes(-2.4));
         typeof(EnvironmentChecker).GetMethod("CheckSystemTime", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(checker, null);
 
-        Assert.Equal("與網路時間相差小於 3 分鐘", checker.Results.Single().Category);
+        Assert.Equal("與網路時間相差小於 3 分鐘", checker.Results.Single().Detail);
     }
 
     [Theory]
@@ -88,7 +88,7 @@ public class EnvironmentCheckerTests
         Assert.Contains("[" + new TestResult("", "", TestStatus.Fail, "", "").StatusText + "] bad：broken", lines);
         Assert.Contains("    建議：fix it", lines);
         Assert.DoesNotContain(lines, l => l.Contains("never shown"));
-        Assert.Single(lines, checker.FirstProbe.Name);
+        Assert.Single(lines, checker.FirstProbe.Group);
     }
 
     [Fact]

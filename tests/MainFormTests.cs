@@ -27,7 +27,7 @@ public class MainFormTests
             Assert.All(ButtonFields, f => Assert.True(Ui.Field<Button>(form, f).Enabled));
             Assert.Equal(checker.GetOverallStatus(), Ui.Field<Label>(form, "_statusLabel").Text);
             string shown = Ui.Field<RichEditTextBox>(form, "_output").Text;
-            Assert.All(checker.GetAllResults(), r => Assert.Contains(r.Message, shown));
+            Assert.All(checker.GetAllResults(), r => Assert.Contains(r.Name, shown));
             form.Close();
         });
     }
@@ -81,7 +81,7 @@ public class MainFormTests
             string[] saved = Array.FindAll(Directory.GetFiles(desktop), f => Array.IndexOf(before, f) < 0);
             string path = Assert.Single(saved);
             string text = ProgramTests.ReadWithBom(path);
-            Assert.All(Ui.Field<EnvironmentChecker>(form, "_checker").GetAllResults(), r => Assert.Contains(r.Message, text));
+            Assert.All(Ui.Field<EnvironmentChecker>(form, "_checker").GetAllResults(), r => Assert.Contains(r.Name, text));
             form.Close();
         });
     }
@@ -97,7 +97,7 @@ public class MainFormTests
             Assert.NotNull(told());
 
             string copied = Clipboard.GetText();
-            Assert.All(Ui.Field<EnvironmentChecker>(form, "_checker").GetAllResults(), r => Assert.Contains(r.Message, copied));
+            Assert.All(Ui.Field<EnvironmentChecker>(form, "_checker").GetAllResults(), r => Assert.Contains(r.Name, copied));
             form.Close();
         });
     }
@@ -115,7 +115,7 @@ public class MainFormTests
 
             Ui.PumpUntil(() => Ui.Field<Button>(form, "_rerunButton").Enabled);
             Assert.NotSame(firstRun, checker.Results[0]);
-            Assert.Equal(firstRun.Message, checker.Results[0].Message);
+            Assert.Equal(firstRun.Name, checker.Results[0].Name);
             form.Close();
         });
     }

@@ -41,7 +41,7 @@ public class ProgramTests
         Assert.Equal(0, Main(Module.ag<string>(-219160856), path));
 
         string report = ReadWithBom(path);
-        Assert.All(new EnvironmentChecker().GetAllResults(), r => Assert.Contains(r.Message, report));
+        Assert.All(new EnvironmentChecker().GetAllResults(), r => Assert.Contains(r.Name, report));
         Assert.EndsWith(EnvironmentChecker.CourseUrl + Environment.NewLine, report);
     }
 

@@ -32,8 +32,8 @@ public class ServerStatusFormTests
             Ui.PumpUntil(() => form.IsDisposed);
             Assert.NotEmpty(client.Result.GetReportText());
             Assert.Equal(TestStatus.Pass, checker.SecondProbe.Status);
-            Assert.Contains(address.ToString(), checker.SecondProbe.Category);
-            Assert.Contains(checker.SecondProbe.Message + "：" + checker.SecondProbe.Category, checker.BuildReportText());
+            Assert.Contains(address.ToString(), checker.SecondProbe.Detail);
+            Assert.Contains(checker.SecondProbe.Name + "：" + checker.SecondProbe.Detail, checker.BuildReportText());
         });
     }
 
@@ -43,13 +43,13 @@ public class ServerStatusFormTests
         Ui.Run(() =>
         {
             EnvironmentChecker checker = new EnvironmentChecker();
-            string untested = checker.SecondProbe.Category;
+            string untested = checker.SecondProbe.Detail;
             ServerStatusForm form = ShowListening(checker);
             form.Close();
 
             Assert.Equal(TestStatus.NotTested, checker.SecondProbe.Status);
-            Assert.NotEqual(untested, checker.SecondProbe.Category);
-            Assert.Equal("", checker.SecondProbe.Id);
+            Assert.NotEqual(untested, checker.SecondProbe.Detail);
+            Assert.Equal("", checker.SecondProbe.Suggestion);
         });
     }
 }
