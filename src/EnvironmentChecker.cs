@@ -56,12 +56,12 @@ internal class EnvironmentChecker
     };
 
     public List<TestResult> Results = new List<TestResult>();
-    public TestResult FirstProbe = new TestResult(GroupTests, "SSL 憑證信任測試", TestStatus.NotTested, "尚未測試（請按按鈕）", "");
-    public TestResult SecondProbe = new TestResult(GroupTests, "外網下載實測", TestStatus.NotTested, "尚未測試（請按按鈕）", "");
-    public string osCaption = "";
-    public string osDetail = "";
-    public string cpuName = "";
-    public string graphicsName = "";
+    public TestResult CertificateTest = new TestResult(GroupTests, "SSL 憑證信任測試", TestStatus.NotTested, "尚未測試（請按按鈕）", "");
+    public TestResult LanTest = new TestResult(GroupTests, "外網下載實測", TestStatus.NotTested, "尚未測試（請按按鈕）", "");
+    public string tierName = "";
+    public string tierDescription = "";
+    public string recommendedModel = "";
+    public string recommendedPlan = "";
 
     [DllImport("advapi32.dll", EntryPoint = "GetTokenInformation", SetLastError = true)]
     private static extern bool GetTokenInformation(IntPtr token, int informationClass, out int information, int length, out int returnLength);
@@ -74,7 +74,7 @@ internal class EnvironmentChecker
 
     public void RunAllChecks(Action<string> log)
     {
-        // Results is rebuilt on each run. The two probe fields are kept separately and survive a
+        // Results is rebuilt on each run. The two button tests are kept separately and survive a
         // rerun.
         Results.Clear();
         log("檢測：硬體 ...");
@@ -146,37 +146,37 @@ internal class EnvironmentChecker
 
         if (score >= 85)
         {
-            osCaption = "高階";
-            osDetail = "可直接在本機執行大型模型";
-            cpuName = "大型本機模型";
-            graphicsName = "本機模式";
+            tierName = "高階";
+            tierDescription = "可直接在本機執行大型模型";
+            recommendedModel = "大型本機模型";
+            recommendedPlan = "本機模式";
         }
         else if (score >= 65)
         {
-            osCaption = "中階";
-            osDetail = "可在本機執行中型模型";
-            cpuName = "中型本機模型";
-            graphicsName = "本機模式";
+            tierName = "中階";
+            tierDescription = "可在本機執行中型模型";
+            recommendedModel = "中型本機模型";
+            recommendedPlan = "本機模式";
         }
         else if (score >= 45)
         {
-            osCaption = "入門";
-            osDetail = "僅建議執行小型模型；較大模型請改用 API";
-            cpuName = "小型本機模型";
-            graphicsName = "本機 + API 混合";
+            tierName = "入門";
+            tierDescription = "僅建議執行小型模型；較大模型請改用 API";
+            recommendedModel = "小型本機模型";
+            recommendedPlan = "本機 + API 混合";
         }
         else
         {
-            osCaption = "不足";
-            osDetail = "本機模型建議至少 8 GB VRAM；低規請改用 API 或雲端主機";
-            cpuName = "API / 雲端模型";
-            graphicsName = "雲端模式";
+            tierName = "不足";
+            tierDescription = "本機模型建議至少 8 GB VRAM；低規請改用 API 或雲端主機";
+            recommendedModel = "API / 雲端模型";
+            recommendedPlan = "雲端模式";
         }
 
         // Status bands: 65 and above Pass, 45–64 Warn, below 45 Fail. They match the tier
         // boundaries above except that 高階 and 中階 both Pass.
         TestStatus overall = score >= 65 ? TestStatus.Pass : (score >= 45 ? TestStatus.Warn : TestStatus.Fail);
-        Add(GroupHardware, "綜合評分", overall, string.Format("{0} 分（{1}）", score, osCaption), osDetail);
+        Add(GroupHardware, "綜合評分", overall, string.Format("{0} 分（{1}）", score, tierName), tierDescription);
     }
 
     // ============================================================
@@ -804,9 +804,9 @@ internal class EnvironmentChecker
 
     private void SetCertificateResult(TestStatus status, string detail, string suggestion)
     {
-        FirstProbe.Status = status;
-        FirstProbe.Detail = detail;
-        FirstProbe.Suggestion = suggestion;
+        CertificateTest.Status = status;
+        CertificateTest.Detail = detail;
+        CertificateTest.Suggestion = suggestion;
     }
 
     // ============================================================
@@ -827,9 +827,10 @@ internal class EnvironmentChecker
     public List<TestResult> GetAllResults()
     {
         var all = new List<TestResult>(Results);
-        // The two probes are always appended after Results, so they come last in the report.
-        all.Add(FirstProbe);
-        all.Add(SecondProbe);
+        // The two button tests are always appended after Results, so they come last in the
+        // report.
+        all.Add(CertificateTest);
+        all.Add(LanTest);
         return all;
     }
 
@@ -863,10 +864,10 @@ internal class EnvironmentChecker
         }
 
         sb.AppendLine("============================================================");
-        sb.AppendLine("硬體等級：" + osCaption);
-        sb.AppendLine("等級說明：" + osDetail);
-        sb.AppendLine("建議模型：" + cpuName);
-        sb.AppendLine("建議方案：" + graphicsName);
+        sb.AppendLine("硬體等級：" + tierName);
+        sb.AppendLine("等級說明：" + tierDescription);
+        sb.AppendLine("建議模型：" + recommendedModel);
+        sb.AppendLine("建議方案：" + recommendedPlan);
         sb.AppendLine("------------------------------------------------------------");
         sb.AppendLine("狀態說明：");
         sb.AppendLine();

@@ -14,7 +14,7 @@ using Timer = System.Windows.Forms.Timer;
 
 /// <summary>
 /// Dialog that runs the network check. A one-shot listener waits up to 180 seconds for another
-/// device to connect, and the result goes into checker.SecondProbe as pass, fail or not tested. All
+/// device to connect, and the result goes into checker.LanTest as pass, fail or not tested. All
 /// result writes happen on the UI thread. The accept thread only reads finished and posts back with
 /// BeginInvoke.
 /// </summary>
@@ -149,9 +149,9 @@ internal class ServerStatusForm : Form
             // Overwrites only when no pass or fail was recorded, so the automatic close after
             // Finish keeps that result. Closing early records not tested and keeps the existing
             // suggestion.
-            if (checker.SecondProbe.Status == TestStatus.NotTested)
+            if (checker.LanTest.Status == TestStatus.NotTested)
             {
-                SetResult(TestStatus.NotTested, Module.af<string>(1969338714), checker.SecondProbe.Suggestion);
+                SetResult(TestStatus.NotTested, Module.af<string>(1969338714), checker.LanTest.Suggestion);
             }
         });
     }
@@ -299,13 +299,13 @@ Module.aj<string>(1508929888), message));
     }
 
     /// <summary>
-    /// Writes all three fields of checker.SecondProbe together. The suggestion is empty on pass.
+    /// Writes all three fields of checker.LanTest together. The suggestion is empty on pass.
     /// </summary>
     private void SetResult(TestStatus status, string detail, string suggestion)
     {
-        checker.SecondProbe.Status = status;
-        checker.SecondProbe.Detail = detail;
-        checker.SecondProbe.Suggestion = suggestion;
+        checker.LanTest.Status = status;
+        checker.LanTest.Detail = detail;
+        checker.LanTest.Suggestion = suggestion;
     }
 
     internal static void SetText(Control control, string text)

@@ -13,9 +13,9 @@ public class EnvironmentCheckerTests
         EnvironmentChecker checker = new EnvironmentChecker();
         checker.InstallTestCertificate();
 
-        Assert.True(checker.FirstProbe.Status == TestStatus.Pass, checker.FirstProbe.Detail);
-        Assert.Equal("可匯入受信任根憑證；測試憑證已自動移除", checker.FirstProbe.Detail);
-        Assert.Contains(checker.FirstProbe.Name + "：" + checker.FirstProbe.Detail, checker.BuildReportText());
+        Assert.True(checker.CertificateTest.Status == TestStatus.Pass, checker.CertificateTest.Detail);
+        Assert.Equal("可匯入受信任根憑證；測試憑證已自動移除", checker.CertificateTest.Detail);
+        Assert.Contains(checker.CertificateTest.Name + "：" + checker.CertificateTest.Detail, checker.BuildReportText());
         X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
         Assert.Empty(store.Certificates.Find(X509FindType.FindBySubjectName, EnvironmentChecker.TestCertificateName, false));
@@ -59,14 +59,14 @@ public class EnvironmentCheckerTests
     }
 
     [Fact]
-    public void GetOverallStatus_FailBeatsWarningAndUntestedProbesKeepItFromAllPass()
+    public void GetOverallStatus_FailBeatsWarningAndUntestedButtonTestsKeepItFromAllPass()
     {
         EnvironmentChecker checker = new EnvironmentChecker();
         checker.Results.Add(new TestResult("g", "a", TestStatus.Pass, "", ""));
         Assert.Equal("大致可用（有警告，且有實測尚未執行）", checker.GetOverallStatus());
 
-        checker.FirstProbe.Status = TestStatus.Pass;
-        checker.SecondProbe.Status = TestStatus.Pass;
+        checker.CertificateTest.Status = TestStatus.Pass;
+        checker.LanTest.Status = TestStatus.Pass;
         Assert.Equal("全部通過", checker.GetOverallStatus());
 
         checker.Results.Add(new TestResult("g", "b", TestStatus.Warn, "", ""));
@@ -88,7 +88,7 @@ public class EnvironmentCheckerTests
         Assert.Contains("[" + new TestResult("", "", TestStatus.Fail, "", "").StatusText + "] bad：broken", lines);
         Assert.Contains("    建議：fix it", lines);
         Assert.DoesNotContain(lines, l => l.Contains("never shown"));
-        Assert.Single(lines, checker.FirstProbe.Group);
+        Assert.Single(lines, checker.CertificateTest.Group);
     }
 
     [Fact]

@@ -59,7 +59,7 @@ public class MainFormTests
             Ui.Field<Button>(form, "_installCertificateButton").PerformClick();
 
             Assert.NotNull(asked());
-            Assert.Equal(TestStatus.NotTested, Ui.Field<EnvironmentChecker>(form, "_checker").FirstProbe.Status);
+            Assert.Equal(TestStatus.NotTested, Ui.Field<EnvironmentChecker>(form, "_checker").CertificateTest.Status);
             Assert.True(Ui.Field<Button>(form, "_rerunButton").Enabled);
             form.Close();
         });

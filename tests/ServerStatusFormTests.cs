@@ -31,9 +31,9 @@ public class ServerStatusFormTests
 
             Ui.PumpUntil(() => form.IsDisposed);
             Assert.NotEmpty(client.Result.GetReportText());
-            Assert.Equal(TestStatus.Pass, checker.SecondProbe.Status);
-            Assert.Contains(address.ToString(), checker.SecondProbe.Detail);
-            Assert.Contains(checker.SecondProbe.Name + "：" + checker.SecondProbe.Detail, checker.BuildReportText());
+            Assert.Equal(TestStatus.Pass, checker.LanTest.Status);
+            Assert.Contains(address.ToString(), checker.LanTest.Detail);
+            Assert.Contains(checker.LanTest.Name + "：" + checker.LanTest.Detail, checker.BuildReportText());
         });
     }
 
@@ -43,13 +43,13 @@ public class ServerStatusFormTests
         Ui.Run(() =>
         {
             EnvironmentChecker checker = new EnvironmentChecker();
-            string untested = checker.SecondProbe.Detail;
+            string untested = checker.LanTest.Detail;
             ServerStatusForm form = ShowListening(checker);
             form.Close();
 
-            Assert.Equal(TestStatus.NotTested, checker.SecondProbe.Status);
-            Assert.NotEqual(untested, checker.SecondProbe.Detail);
-            Assert.Equal("", checker.SecondProbe.Suggestion);
+            Assert.Equal(TestStatus.NotTested, checker.LanTest.Status);
+            Assert.NotEqual(untested, checker.LanTest.Detail);
+            Assert.Equal("", checker.LanTest.Suggestion);
         });
     }
 }
