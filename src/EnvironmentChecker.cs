@@ -202,7 +202,7 @@ internal class EnvironmentChecker
         CheckLocalAddresses();
         CheckVirtualAdapters();
         CheckSystemTime();
-        CheckRegistryItem();
+        CheckOllamaInstall();
     }
 
     private void CheckWindowsVersion()
@@ -687,7 +687,7 @@ internal class EnvironmentChecker
                 string.Format("與網路時間相差小於 {0:0} 分鐘", Math.Floor(minutes) + 1), "");
     }
 
-    private void CheckRegistryItem()
+    private void CheckOllamaInstall()
     {
         object value = null;
         try

@@ -50,7 +50,7 @@ internal class ReportLoader
     /// Holds the QR code of text. A version of -1 leaves the smallest version that holds the text
     /// to the package.
     /// </summary>
-    public static ReportLoader mw(string text, int version)
+    public static ReportLoader EncodeQrCode(string text, int version)
     {
         ReportLoader loader = new ReportLoader();
         loader.qrCode = QrCode.EncodeText(text, QrCode.Ecc.Medium);
@@ -61,7 +61,7 @@ internal class ReportLoader
     /// Draws the QR code dark on light, scale pixels per module inside a light margin of border
     /// modules.
     /// </summary>
-    public Bitmap np(int scale, int border)
+    public Bitmap ToBitmap(int scale, int border)
     {
         // GDI+ reads the image from the stream lazily, so the stream stays open with the bitmap.
         return new Bitmap(new MemoryStream(qrCode.ToPngBitmap(border, scale)));

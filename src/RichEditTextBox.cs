@@ -8,7 +8,7 @@ using System.Windows.Forms;
 internal class RichEditTextBox : RichTextBox
 {
     [DllImport("kernel32.dll", EntryPoint = "LoadLibrary", CharSet = CharSet.Unicode)]
-    private static extern IntPtr LoadLibrary(string p0);
+    private static extern IntPtr LoadLibrary(string fileName);
 
     protected override CreateParams CreateParams
     {

@@ -61,7 +61,7 @@ internal class ServerStatusForm : Form
         {
             // Only the first address goes into the QR code. Any failure building the image leaves
             // the picture box empty and the dialog still usable.
-            try { SetImage(qrPictureBox, ReportLoader.mw(FormatText(Module.ai<string>(-233345898), addresses[0], port), -1).np(8, 4)); } catch { }
+            try { SetImage(qrPictureBox, ReportLoader.EncodeQrCode(FormatText(Module.ai<string>(-233345898), addresses[0], port), -1).ToBitmap(8, 4)); } catch { }
         }
         SetAutoSize(infoLabel, false);
         SetDock(infoLabel, DockStyle.Top);

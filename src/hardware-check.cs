@@ -534,7 +534,7 @@ internal static class Program {
       TestStatus status = EnvironmentChecker.EvaluateWindowsBuild(int.Parse(args[2]), IsEqual(args[3], Module.ah<string>(-2010763687)), out detail);
       // The enum is written by its member name, so renaming a TestStatus member changes this
       // file's content.
-      WriteFileWithEncoding(args[1], ConcatObjects(status, Module.aj<string>(239341990), detail), CreateUtf8Writer(true));
+      WriteFileWithEncoding(args[1], ConcatObjects(status, Module.aj<string>(239341990), detail), CreateUtf8Encoding(true));
       return 0;
     }
 
@@ -549,7 +549,7 @@ internal static class Program {
       // The report file is written only when a second argument is given; with one argument the
       // checks still run but nothing is saved.
       if (args.Length >= 2) {
-        WriteFileWithEncoding(args[1], report, CreateUtf8Writer(true));
+        WriteFileWithEncoding(args[1], report, CreateUtf8Encoding(true));
       }
       return 0;
     }
@@ -591,7 +591,7 @@ internal static class Program {
     return string.Concat(str0, str1, str2);
   }
 
-  internal static UTF8Encoding CreateUtf8Writer(bool encoderShouldEmitUTF8Identifier) {
+  internal static UTF8Encoding CreateUtf8Encoding(bool encoderShouldEmitUTF8Identifier) {
     return new UTF8Encoding(encoderShouldEmitUTF8Identifier);
   }
 

@@ -6,7 +6,7 @@ public class ReportLoaderTests
     [Fact]
     public void QrCode_IsDrawnDarkOnLightAtTheScaleInsideTheBorder()
     {
-        Bitmap image = ReportLoader.mw("http://10.0.0.5:8501/", -1).np(8, 4);
+        Bitmap image = ReportLoader.EncodeQrCode("http://10.0.0.5:8501/", -1).ToBitmap(8, 4);
 
         // Version 2 holds this text: 25 modules, 4 of border on each side, 8 pixels each.
         Assert.Equal((25 + 2 * 4) * 8, image.Width);
