@@ -23,10 +23,10 @@ internal class EnvironmentChecker
     // ---- 版本 / 連結 ----
     public const string ProbeVersion   = "v06";
     public const string CourseUrl      = "https://training.example/course1";
-    public const int PortOne           = 8501;
-    public const int PortTwo           = 8502;
-    public const int PortThree         = 8503;
-    public const int PortFour          = 8504;
+    public const int OllamaApiPort     = 8501;
+    public const int OpenWebUiPort     = 8502;
+    public const int McpPort           = 8503;
+    public const int PlaywrightPort    = 8504;
 
     // ---- 門檻 ----
     public const int MinimumRamGb      = 16;
@@ -191,10 +191,10 @@ internal class EnvironmentChecker
         CheckUserProfilePath();
         CheckHostName();
         log("檢測：服務埠 ...");
-        CheckPort(8501, "Ollama API");
-        CheckPort(8502, "Open WebUI");
-        CheckPort(8503, "MCP");
-        CheckPort(8504, "Playwright");
+        CheckPort(OllamaApiPort, "Ollama API");
+        CheckPort(OpenWebUiPort, "Open WebUI");
+        CheckPort(McpPort, "MCP");
+        CheckPort(PlaywrightPort, "Playwright");
         log("檢測：網路與防火牆 ...");
         CheckNetworkProfile();
         CheckFirewall();
@@ -402,7 +402,7 @@ internal class EnvironmentChecker
             Add(GroupEnvironment, name, ours ? TestStatus.Info : TestStatus.Warn,
                 "已被佔用" + (owner.Length > 0 ? "：" + owner : ""),
                 ours ? "可能是先前安裝的服務，可忽略"
-                     : (port == 8501 || port == 8502 ? "請關閉佔用此埠的程式" : "請關閉佔用此埠的程式，或安裝時改用其他埠"));
+                     : (port == OllamaApiPort || port == OpenWebUiPort ? "請關閉佔用此埠的程式" : "請關閉佔用此埠的程式，或安裝時改用其他埠"));
             return;
         }
 

@@ -56,7 +56,7 @@ internal class ServerStatusForm : Form
         SetMinimizeBox(this, false);
         checker = environmentChecker;
         // Only active TCP listeners are checked, and 8599 is used whenever 8501 already has one.
-        port = IsPortInUse(8501) ? 8599 : 8501;
+        port = IsPortInUse(EnvironmentChecker.OllamaApiPort) ? 8599 : EnvironmentChecker.OllamaApiPort;
         if (addresses.Count > 0)
         {
             // Only the first address goes into the QR code. Any failure building the image leaves
