@@ -45,8 +45,6 @@ internal class ServerStatusForm : Form
         IReadOnlyList<IPAddress> addresses = EnvironmentChecker.GetActiveIpAddresses();
         Label infoLabel = CreateLabel();
         PictureBox qrPictureBox = CreatePictureBox();
-        Label addressLabel;
-        Button closeButton;
         SetText(this, Module.af<string>(2122886810));
         SetFont(this, CreateFont(Module.aj<string>(-515663088), 11F));
         SetFormSize(this, new Size(720, 820));
@@ -71,7 +69,7 @@ internal class ServerStatusForm : Form
         SetDock(qrPictureBox, DockStyle.Fill);
         SetSizeMode(qrPictureBox, PictureBoxSizeMode.CenterImage);
         SetBackColor(qrPictureBox, Color.White);
-        addressLabel = CreateLabel();
+        Label addressLabel = CreateLabel();
         SetAutoSize(addressLabel, false);
         SetDock(addressLabel, DockStyle.Bottom);
         SetHeight(addressLabel, 70);
@@ -85,12 +83,11 @@ internal class ServerStatusForm : Form
         SetPadding(statusLabel, new Padding(12));
         SetTextAlign(statusLabel, ContentAlignment.MiddleCenter);
         SetFont(statusLabel, CreateStyledFont(Module.ai<string>(-1740221835), 12f, FontStyle.Bold));
-        closeButton = CreateButton();
+        Button closeButton = CreateButton();
         SetText(closeButton, Module.aj<string>(-1283964594));
         SetDock(closeButton, DockStyle.Bottom);
         SetHeight(closeButton, 44);
-        Button button = closeButton;
-        AddClickHandler(button, delegate
+        AddClickHandler(closeButton, delegate
         {
             CloseForm(this);
         });
@@ -107,8 +104,7 @@ internal class ServerStatusForm : Form
         // countdown.
         countdownTimer = CreateTimer();
         SetInterval(countdownTimer, 1000);
-        Timer timer = countdownTimer;
-        AddTickHandler(timer, delegate
+        AddTickHandler(countdownTimer, delegate
         {
             // Decrements before the check, so the 180th tick shows 0 and then calls Finish.
             secondsLeft--;
@@ -124,22 +120,19 @@ internal class ServerStatusForm : Form
         });
         if (addresses.Count == 0)
         {
-            ServerStatusForm form = this;
-            AddShownHandler(form, delegate
+            AddShownHandler(this, delegate
             {
                 Finish(false, Module.aj<string>(-1445602752));
             });
             return;
         }
-        ServerStatusForm form2 = this;
         // Starting on Shown means the window handle exists before the accept thread can call
         // BeginInvoke.
-        AddShownHandler(form2, delegate
+        AddShownHandler(this, delegate
         {
             StartServer();
         });
-        ServerStatusForm form3 = this;
-        AddFormClosedHandler(form3, delegate
+        AddFormClosedHandler(this, delegate
         {
             // Setting finished and stopping the listener ends the accept loop. A blocked
             // AcceptTcpClient throws once the listener stops, which reaches the break.
@@ -161,8 +154,7 @@ internal class ServerStatusForm : Form
     /// </summary>
     private static bool IsPortInUse(int portNumber)
     {
-        IPEndPoint[] array = GetActiveTcpListeners(GetIPGlobalProperties());
-        foreach (IPEndPoint endPoint in array)
+        foreach (IPEndPoint endPoint in GetActiveTcpListeners(GetIPGlobalProperties()))
         {
             if (GetPort(endPoint) == portNumber)
             {
@@ -175,7 +167,6 @@ internal class ServerStatusForm : Form
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void StartServer()
     {
-        Thread thread;
         try
         {
             // IPAddress.Any listens on every interface, so any of the listed addresses reaches it.
@@ -185,12 +176,11 @@ internal class ServerStatusForm : Form
         catch (Exception ex)
         {
             // A bind error fails the check at once with the exception text.
-            Finish(false, Concat(
-    Module.aj<string>(1548570555), GetMessage(ex)));
+            Finish(false, Concat(Module.aj<string>(1548570555), GetMessage(ex)));
             return;
         }
         StartTimer(countdownTimer);
-        thread = CreateThread(AcceptClients);
+        Thread thread = CreateThread(AcceptClients);
         // Background, so a thread still blocked in AcceptTcpClient never keeps the process alive.
         SetBackground(thread, true);
         StartThread(thread);
@@ -286,8 +276,7 @@ internal class ServerStatusForm : Form
         {
             SetResult(TestStatus.Fail, Concat(Module.ag<string>(-1032693539), message), Module.af<string>(-916282053));
         }
-        SetText(statusLabel, passed ? Module.af<string>(-1912750663) : Concat(
-Module.aj<string>(1508929888), message));
+        SetText(statusLabel, passed ? Module.af<string>(-1912750663) : Concat(Module.aj<string>(1508929888), message));
         // Closes the dialog after 1.5 s on pass or 3 s on fail, and the result stays visible until
         // then. The close handler then finds a result already recorded.
         ResultCloser closer = new ResultCloser();
