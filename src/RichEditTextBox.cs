@@ -12,7 +12,6 @@ internal class RichEditTextBox : RichTextBox
 
     protected override CreateParams CreateParams
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         get
         {
             CreateParams createParams = base.CreateParams;

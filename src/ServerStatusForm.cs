@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -39,7 +38,6 @@ internal class ServerStatusForm : Form
     /// Builds the layout and wires the handlers. With no active address the dialog fails as soon as
     /// it is shown, and neither the server nor the close handler is set up.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public ServerStatusForm(EnvironmentChecker environmentChecker)
     {
         IReadOnlyList<IPAddress> addresses = EnvironmentChecker.GetActiveIpAddresses();
@@ -164,7 +162,6 @@ internal class ServerStatusForm : Form
         return false;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void StartServer()
     {
         try
@@ -190,7 +187,6 @@ internal class ServerStatusForm : Form
     /// Sends one response to the first client that can be written to, posts the pass to the UI
     /// thread and ends. A client whose write fails is closed, and the next one is awaited.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void AcceptClients()
     {
         IReadOnlyList<IPAddress> addresses = EnvironmentChecker.GetActiveIpAddresses();
@@ -259,7 +255,6 @@ internal class ServerStatusForm : Form
     /// Records the result only once, and later calls from the countdown or a late connection are
     /// ignored. Every caller runs on the UI thread, so the plain check is enough.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Finish(bool passed, string message)
     {
         if (finished)
@@ -610,7 +605,6 @@ internal class ServerStatusForm : Form
         public string RemoteAddress;
         public ServerStatusForm Owner;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void NotifyClientConnected()
         {
             Owner.Finish(true, JoinText(Module.aj<string>(123992713), RemoteAddress, Module.ag<string>(-408786844)));

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 
 /// <summary>
 /// Shared colors for status text and result lines.
@@ -40,7 +39,6 @@ internal static class StatusTheme
     /// TrimStart with an empty array trims whitespace. Prefixes are compared ordinally and in
     /// order, so the first match wins. Returns null when none match.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static Color? ParseStatusColor(string line)
     {
         string text = TrimLeading(line, new char[0]);

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 /// <summary>
 /// Outcome of one hardware check. The fields are public and writable, so StatusText always reflects
 /// the current value of Status.
@@ -27,7 +25,6 @@ internal class TestResult
 
     public string StatusText
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         get
         {
             switch (Status)
