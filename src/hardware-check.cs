@@ -119,9 +119,8 @@ internal class MainForm : Form {
   private void RefreshStatus() {
     string status = _checker.GetOverallStatus();
     SetText(_statusLabel, status);
-    Color? statusColor = StatusTheme.ParseStatusColor(status);
     // An unrecognised status text falls back to InfoColor.
-    SetForeColor(_statusLabel, statusColor.HasValue ? statusColor.GetValueOrDefault() : StatusTheme.InfoColor);
+    SetForeColor(_statusLabel, StatusTheme.ParseStatusColor(status) ?? StatusTheme.InfoColor);
     RenderReport(_checker.BuildReportText());
   }
 
@@ -152,8 +151,7 @@ internal class MainForm : Form {
       } else if (StartsWithText(trimmed, Module.ag<string>(-722351623), StringComparison.Ordinal)) {
         // The first four characters are dropped so the text after the prefix decides the colour.
         // If no status is found there, InfoColor is used.
-        Color? prefixedColor = StatusTheme.ParseStatusColor(SkipChars(trimmed, 4));
-        color = prefixedColor.HasValue ? prefixedColor.GetValueOrDefault() : StatusTheme.InfoColor;
+        color = StatusTheme.ParseStatusColor(SkipChars(trimmed, 4)) ?? StatusTheme.InfoColor;
         bold = true;
       } else if (StartsWithText(trimmed, Module.ag<string>(-2131285112), StringComparison.Ordinal)) {
         color = StatusTheme.MutedColor;
@@ -200,13 +198,8 @@ internal class MainForm : Form {
   private void OnServerStatusClick(object sender, EventArgs e) {
     // The dialog receives the same checker, so the status is refreshed after it closes to show any
     // change it made.
-    ServerStatusForm form = new ServerStatusForm(_checker);
-    try {
+    using (ServerStatusForm form = new ServerStatusForm(_checker)) {
       ShowFormDialog(form, this);
-    } finally {
-      if (form != null) {
-        DisposeItem(form);
-      }
     }
     RefreshStatus();
   }
@@ -444,10 +437,6 @@ internal class MainForm : Form {
     return form.ShowDialog(owner);
   }
 
-  internal static void DisposeItem(IDisposable item) {
-    item.Dispose();
-  }
-
   internal static string GetMachineName() {
     return Environment.MachineName;
   }
@@ -511,8 +500,6 @@ internal class MainForm : Form {
 }
 
 internal static class Program {
-  private static Action<string> _ignoreProgress;
-
   [DllImport("user32.dll", EntryPoint = "SetProcessDPIAware")]
   private static extern bool SetProcessDpiAware();
 
@@ -540,11 +527,7 @@ internal static class Program {
 
     if (args.Length >= 1 && IsEqual(args[0], Module.ag<string>(-219160856))) {
       EnvironmentChecker checker = new EnvironmentChecker();
-      // The no-op progress delegate is created once and cached, so repeated calls reuse it.
-      if (_ignoreProgress == null) {
-        _ignoreProgress = new Action<string>(IgnoreProgress);
-      }
-      checker.RunAllChecks(_ignoreProgress);
+      checker.RunAllChecks(new Action<string>(IgnoreProgress));
       string report = checker.BuildReportText();
       // The report file is written only when a second argument is given; with one argument the
       // checks still run but nothing is saved.
