@@ -219,7 +219,7 @@ internal class EnvironmentChecker
             product = "Windows 11" + product.Substring(10);
 
         string detail = string.Format("{0} {1}（Build {2}，{3}）",
-            new object[] { product, display, buildText, Environment.Is64BitOperatingSystem ? "64 位元" : "32 位元" });
+            product, display, buildText, Environment.Is64BitOperatingSystem ? "64 位元" : "32 位元");
         string suggestion;
         TestStatus status = EvaluateWindowsBuild(build, Environment.Is64BitOperatingSystem, out suggestion);
         Add(GroupEnvironment, "Windows 版本", status, detail, suggestion);
@@ -409,7 +409,7 @@ internal class EnvironmentChecker
         string range = FindExcludedPortRange(port);
         if (range.Length > 0)
         {
-            Add(GroupEnvironment, name, TestStatus.Warn, "位於系統保留範圍 " + range + "",
+            Add(GroupEnvironment, name, TestStatus.Warn, "位於系統保留範圍 " + range,
                 "請以系統管理員執行 net stop winnat / net start winnat 後再測");
             return;
         }
@@ -672,7 +672,7 @@ internal class EnvironmentChecker
         if (!referenceTimeUtc.HasValue)
         {
             Add(GroupEnvironment, "系統時間", TestStatus.Info,
-                "無法取得參考時間；本機 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "",
+                "無法取得參考時間；本機 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                 "外網不可達時無法比對；請確認系統時間準確");
             return;
         }
